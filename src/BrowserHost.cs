@@ -59,7 +59,7 @@ public sealed class BrowserHost : IWellavikHost, IFensterHost
         _darstellung = new(StandardAkzent, false, false, Systemschrift, null, false);
     }
 
-    /// <summary>Gerufen, wenn die letzte offene Fläche des Hosts eingestellt
+    /// <summary>Gerufen, wenn die letzte offene Fläche des Hosts geschlossen
     /// ist.</summary>
     internal Action? AlleGeschlossen { get; set; }
 
@@ -125,8 +125,8 @@ public sealed class BrowserHost : IWellavikHost, IFensterHost
         {
             // The handler stays attached after the slot is freed, so it only acts when this very
             // window still holds the slot; a later window reusing the same id is left untouched,
-            // and a second Eingestellt is ignored.
-            if (a.Art != FensterAenderungsArt.Eingestellt || !ReferenceEquals(_fenster[kennung], fenster))
+            // and a second Geschlossen is ignored.
+            if (a.Art != FensterAenderungsArt.Geschlossen || !ReferenceEquals(_fenster[kennung], fenster))
             {
                 return;
             }

@@ -3,6 +3,8 @@ namespace Wellavik.UI.Hosts.Browser;
 /// <summary>Gesichtsunabhängige Form einer JS-Art, eingefroren mit der Protokollfassung.</summary>
 internal enum BrowserArt
 {
+	/// <summary>Jede Art außerhalb von 1 bis 30.</summary>
+	Unbekannt = 0,
 	ZeigerRunter = 1,
 	ZeigerBewegt,
 	ZeigerHoch,

@@ -62,9 +62,9 @@ internal static class BrowserUebersetzer
                     mod, (Ganz(satz[8], 0, 255) & 0x10) != 0, zeit);
                 return true;
             case BrowserArt.AblageDarueber:
-            case BrowserArt.AblageDrop:
+            case BrowserArt.AblageVerlassen:
                 var darueber = ArtVon(satz[0]) == BrowserArt.AblageDarueber;
-                e = EingabeEreignis.Ablage(darueber ? EingabeArt.DragDatenDarueber : EingabeArt.Ablegen,
+                e = EingabeEreignis.Ablage(darueber ? EingabeArt.AblageDarueber : EingabeArt.AblageVerlassen,
                     AblageLage(satz), darueber ? Vorschau(satz[6]) : null,
                     AblageErlaubt(satz[9]), mod, zeit);
                 return true;
@@ -148,6 +148,33 @@ internal static class BrowserUebersetzer
         }
         // Never returns a side below 1, even for a zero or tiny request.
         return new Size(Math.Max(1, breite), Math.Max(1, hoehe));
+    }
+
+    /// <summary>
+    /// Reads the accent colour as the page's computed style gives it, "rgb(r, g, b)" or
+    /// "rgba(r, g, b, a)"; the alpha is dropped. Anything else gives false.
+    /// </summary>
+    public static bool LeseFarbe(string? css, out Color farbe)
+    {
+        farbe = default;
+        var text = css?.Trim() ?? "";
+        var anfang = text.StartsWith("rgba(", StringComparison.OrdinalIgnoreCase) ? 5
+            : text.StartsWith("rgb(", StringComparison.OrdinalIgnoreCase) ? 4 : -1;
+        if (anfang < 0 || !text.EndsWith(')')) { return false; }
+        var teile = text[anfang..^1].Split(',');
+        if (teile.Length != (anfang == 5 ? 4 : 3)) { return false; }
+        Span<byte> kanal = stackalloc byte[3];
+        for (var i = 0; i < 3; i++)
+        {
+            if (!double.TryParse(teile[i], System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out var wert) || !(wert >= 0 && wert <= 255))
+            {
+                return false;
+            }
+            kanal[i] = (byte)Math.Round(wert);
+        }
+        farbe = Color.FromRgb(kanal[0], kanal[1], kanal[2]);
+        return true;
     }
 
     public static long Zeitpunkt(double ms) => double.IsFinite(ms) ? (long)Math.Clamp(ms, 0, 1e15) : 0;
