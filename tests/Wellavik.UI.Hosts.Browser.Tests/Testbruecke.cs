@@ -10,6 +10,8 @@ internal sealed class Testbruecke : IBrowserBruecke
     public Dictionary<(int Anfrage, int Index), byte[]> Dateien { get; } = [];
     public Dictionary<(int Anfrage, int Index), List<byte>> Geschrieben { get; } = [];
     public Action<int>? BeimOeffnen { get; set; }
+    /// <summary>Eine Satzzahl, die die Seite statt der wahren meldet.</summary>
+    public int? Anzahl { get; set; }
 
     /// <summary>Hängt einen Satz an; Texte stehen als Index in der Textliste.</summary>
     public void Satz(BrowserArt art, params double[] werte)
@@ -38,7 +40,7 @@ internal sealed class Testbruecke : IBrowserBruecke
         var anzahl = Math.Min(ziel.Length, Saetze.Count);
         System.Runtime.InteropServices.CollectionsMarshal.AsSpan(Saetze)[..anzahl].CopyTo(ziel);
         Saetze.RemoveRange(0, anzahl);
-        return anzahl;
+        return Anzahl ?? anzahl;
     }
 
     public string HoleText(int fenster, int index) => Texte[index];
@@ -68,6 +70,9 @@ internal sealed class Testbruecke : IBrowserBruecke
         if (!Geschrieben.TryGetValue((anfrage, index), out var liste)) Geschrieben[(anfrage, index)] = liste = [];
         liste.AddRange(daten.ToArray());
     }
+
+    public bool KannDrucken => true;
+    public bool KannPipette => true;
 
     public void BeendeDatei(int fenster, int anfrage, int index, bool schreiben)
         => Aufrufe.Add($"beende {anfrage} {index} {schreiben}");
