@@ -71,7 +71,7 @@ internal sealed class Leinwandplan
 		{
 			// Rows are copied one at a time because the source is laid out with the full surface
 			// width as stride.
-			InRgba(quelle.Slice(zeile * s.Breite + s.X, s.Breite), _pixel.AsSpan(_bytes, zeilenbytes));
+			InRgba(quelle.Slice(zeile * flaeche.Breite + s.X, s.Breite), _pixel.AsSpan(_bytes, zeilenbytes));
 			_bytes += zeilenbytes;
 		}
 	}

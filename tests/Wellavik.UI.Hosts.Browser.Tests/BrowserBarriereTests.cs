@@ -43,13 +43,13 @@ public class BrowserBarriereTests
     public void Grenze_laesst_Rest_fuer_den_naechsten_Satz_Ansagen_folgen_den_ganzen_Knoten()
     {
         var b = new BrowserBarriere { Grenze = 1 };
-        var stand = S(1, [1, 2, 3], K(1), K(2), K(3));
+        var stand = S(1, [1, 2, 3, 4], K(1), K(2), K(3), K(4));
+        var teile = new[] { b.Satz(stand)!, b.Satz(stand)!, "", "" };
         b.Nimm([new(BarriereEreignisArt.Angesagt, 0, "Hi\tdu", AutomationLiveSetting.Assertive), new(BarriereEreignisArt.FokusVerlor, 7, null, 0)]);
-        var teile = new[] { b.Satz(stand)!, b.Satz(stand)!, b.Satz(stand)! };
-        Assert.Equal([1, 1, 1], teile.Select(t => t.Split("K\t").Length - 1));
-        Assert.Contains("K\t2\t", teile[1]);
-        Assert.DoesNotContain("A\t", teile[1]);
-        Assert.EndsWith("\nA\t2\tHi du\nF\t7\n", teile[2]);
+        (teile[2], teile[3]) = (b.Satz(stand)!, b.Satz(stand)!);
+        Assert.Equal(["1", "2", "3", "4"], teile.Select(t => Assert.Single(t.Split('\n'), z => z.StartsWith("K\t"))[2..3]));
+        Assert.DoesNotContain("A\t", teile[2]);
+        Assert.EndsWith("\nA\t2\tHi du\nF\t7\n", teile[3]);
         Assert.False(b.Rest);
         Assert.Null(b.Satz(stand));
         b.Nimm([new(BarriereEreignisArt.Angesagt, 0, "Da", AutomationLiveSetting.Polite)]);
@@ -63,11 +63,11 @@ public class BrowserBarriereTests
         Assert.False(b.Vergiss());
         b.Satz(S(1, []));
         Assert.True(b.Vergiss());
+        Assert.False(b.Vergiss());
         Assert.StartsWith("W\t", b.Satz(S(1, [])));
         b.Vergiss();
         b.Satz(new BarriereStand(1, new() { Kinder = [1] }, [K(1)]));
         Assert.True(b.Vergiss());
-        Assert.False(b.Vergiss());
     }
 
     [Fact]

@@ -17,8 +17,8 @@ public class LeinwandplanTests
     public void Mehr_als_32_Rechtecke_oder_mehr_Pixel_als_die_Flaeche_verschmelzen_zum_Umriss()
     {
         var plan = new Leinwandplan();
-        var flaeche = new PixelFlaeche(8, 8);
-        flaeche.Pixel[2 * 8 + 3] = 0xFF010203;
+        var flaeche = new PixelFlaeche(10, 8);
+        flaeche.Pixel[2 * 10 + 3] = 0xFF010203;
         var punkte = Enumerable.Range(0, 33).Select(i => new PixelRechteck(i % 8, i / 8, 1, 1)).ToArray();
         Assert.Equal(32, plan.Plane(punkte[..32], flaeche));
         Assert.Equal(1, plan.Plane(punkte, flaeche));
