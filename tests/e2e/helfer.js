@@ -47,7 +47,7 @@ async function starte() {
         }
         throw new Error(`Keine Zeile ${muster} in:\n${zeilen.join('\n')}`);
       };
-      await page.goto(adresse + '/index.html');
+      await page.goto(adresse + '/');
       await warte(/^Host gestartet/);
       return { page, zeilen, warte, kontext };
     },
