@@ -63,8 +63,10 @@ internal sealed class Beispiel
         fenster.Geaendert += a =>
         {
             Console.WriteLine($"Fenster: {a.Art} {a.Groesse.Width}x{a.Groesse.Height} skalierung={a.Skalierung}");
+            // Nur eine neue Größe oder Skalierung verlangt eine neue Fläche.
+            if (a.Art is not (FensterAenderungsArt.Groesse or FensterAenderungsArt.Skalierung)) return;
             _alles = true;
-            if (a.Art != FensterAenderungsArt.Geschlossen) fenster.FordereBildAn();
+            fenster.FordereBildAn();
         };
         fenster.SetzeTexteingabe(new TexteingabeZustand(true, new Rect(8, 8, 1, 20)));
         ((IHostAblage)fenster).SetzeAblageziel(new EingabeVerwaltung { AblageWirkung = DragDropEffects.Copy });
@@ -79,13 +81,11 @@ internal sealed class Beispiel
 
     private void Male(long zeit)
     {
-        var breite = Math.Max(1, (int)Math.Round(_fenster.Groesse.Width * _fenster.Skalierung));
-        var hoehe = Math.Max(1, (int)Math.Round(_fenster.Groesse.Height * _fenster.Skalierung));
-        if (_alles || _flaeche.Breite != breite || _flaeche.Hoehe != hoehe)
+        if (_alles)
         {
-            _flaeche = new PixelFlaeche(breite, hoehe);
+            _flaeche = new PixelFlaeche(Math.Max(1, (int)Math.Round(_fenster.Groesse.Width * _fenster.Skalierung)),
+                Math.Max(1, (int)Math.Round(_fenster.Groesse.Height * _fenster.Skalierung)));
             Array.Fill(_flaeche.Pixel, Hintergrund);
-            _geaendert.Clear();
             foreach (var lage in _quadrate) Fuelle(lage);
             _geaendert.Clear();
             _geaendert.Add(_flaeche.Gesamt);

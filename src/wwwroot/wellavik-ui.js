@@ -521,7 +521,7 @@ export function barriere(id, satz) {
         switch (t[0]) {
             case 'W': {
                 const w = f.wurzel;
-                for (const name of ['role', 'aria-label', 'aria-description']) w.removeAttribute(name);
+                leereWurzel(w);
                 if (t[1]) {
                     w.setAttribute('role', t[1]);
                     if (t[2]) w.setAttribute('aria-label', t[2]);
@@ -555,10 +555,15 @@ export function barriere(id, satz) {
                 f.eingetreten = false;
                 f.knoten.clear();
                 f.wurzel.replaceChildren();
-                for (const name of ['role', 'aria-label', 'aria-description']) f.wurzel.removeAttribute(name);
+                leereWurzel(f.wurzel);
                 break;
         }
     }
+}
+
+/** Nimmt der Wurzel Rolle, Namen und Beschreibung. */
+function leereWurzel(w) {
+    for (const name of ['role', 'aria-label', 'aria-description']) w.removeAttribute(name);
 }
 
 /** Die Felder einer K-Zeile. */

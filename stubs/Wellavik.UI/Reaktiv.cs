@@ -9,17 +9,12 @@ public static class SignalArgs
 {
 	private static readonly ConditionalWeakTable<Exception, object> Gemeldet = new();
 	private static readonly object Marke = new();
-	[ThreadStatic] private static int _tiefe;
-	[ThreadStatic] private static Exception? _unbehandelt;
 
-	/// <summary>Betritt einen Signalrahmen.</summary>
-	public static void Betrete() => _tiefe++;
+	/// <summary>Betritt einen Signalrahmen; der Stand-in führt keinen, da nichts hier ihn liest.</summary>
+	public static void Betrete() { }
 
 	/// <summary>Verlässt einen Signalrahmen.</summary>
-	public static void Verlasse()
-	{
-		if (_tiefe > 0) _tiefe--;
-	}
+	public static void Verlasse() { }
 
 	/// <summary>True, wenn die Ausnahme schon gemeldet war; sonst wird sie als gemeldet vermerkt.</summary>
 	public static bool MeldeEinmal(Exception e)
@@ -28,11 +23,10 @@ public static class SignalArgs
 		return !Gemeldet.TryAdd(e, Marke);
 	}
 
-	/// <summary>Vermerkt die Ausnahme als gemeldet und merkt sie als letzte unbehandelte des Fadens.</summary>
+	/// <summary>Vermerkt die unbehandelte Ausnahme als gemeldet.</summary>
 	public static void MerkeUnbehandelt(Exception e)
 	{
 		ArgumentNullException.ThrowIfNull(e);
 		Gemeldet.TryAdd(e, Marke);
-		_unbehandelt = e;
 	}
 }
