@@ -226,7 +226,7 @@ internal sealed class BrowserBarriere
 		AutomationRolle.Tab => "tablist",
 		AutomationRolle.TabItem => "tab",
 		AutomationRolle.Menu => "menu",
-		AutomationRolle.Toolbar => "menubar",
+		AutomationRolle.Toolbar => "toolbar",
 		AutomationRolle.MenuItem => (k.Muster.HasFlag(BarriereMuster.Umschaltbar) ? "menuitemcheckbox" : "menuitem"),
 		AutomationRolle.ScrollBar => "scrollbar",
 		AutomationRolle.Group => "region",
@@ -249,7 +249,7 @@ internal sealed class BrowserBarriere
 		AutomationRolle.Ribbon => "group",
 		AutomationRolle.SearchBox => "searchbox",
 		AutomationRolle.RadioGroup => "radiogroup",
-		AutomationRolle.MenuBar => "toolbar",
+		AutomationRolle.MenuBar => "menubar",
 		AutomationRolle.StatusBar => "status",
 		AutomationRolle.InfoToolTip => k.Live == AutomationLiveSetting.Assertive ? "alert" : "status",
 		_ => "group"

@@ -117,7 +117,7 @@ public sealed class BrowserFenster : IHostWindow, IDisposable, IZwischenablage, 
     {
         PruefeThread();
         if (abbruch.IsCancellationRequested) return Task.FromCanceled<Color?>(abbruch);
-        if (_geschlossen || !_bruecke.KannPipette || _pipette != null) return Task.FromResult<Color?>(null);
+        if (_geschlossen || !_bruecke.KannPipette || _pipette?.Task.IsCompleted == false) return Task.FromResult<Color?>(null);
         var offen = _pipette = new TaskCompletionSource<Color?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The number wraps from int.MaxValue to 1, so it stays positive and never collides with
         // the "no request" value 0.
@@ -125,13 +125,9 @@ public sealed class BrowserFenster : IHostWindow, IDisposable, IZwischenablage, 
         _bruecke.Pipette(Kennung, _pipettenNummer);
         if (abbruch.CanBeCanceled)
         {
-            var anmeldung = abbruch.Register(() =>
-            {
-                // The slot is cleared only if it still holds this request, so a cancellation
-                // cannot remove a newer pick.
-                if (_pipette == offen) _pipette = null;
-                offen.TrySetCanceled(abbruch);
-            });
+            // The callback may run on another thread, so it only ends the task; a cancelled
+            // pick left in the slot no longer blocks a new one.
+            var anmeldung = abbruch.Register(() => offen.TrySetCanceled(abbruch));
             // The registration is released once the task ends in any way, so the token does not
             // keep the source alive.
             offen.Task.ContinueWith(_ => anmeldung.Dispose(), TaskScheduler.Default);

@@ -54,7 +54,7 @@ internal static class BrowserUebersetzer
                 // negated for the vertical axis.
                 var anteil = rastenart == 1 ? -3 : rastenart == 2 ? -0.1 : -100;
                 e = EingabeEreignis.Rad(MausId, new Point(Lage(satz[4]), Lage(satz[5])),
-                    -Endlich(satz[6]) / anteil, Endlich(satz[7]) / anteil, mod, zeit);
+                    Endlich(satz[6]) / anteil, -Endlich(satz[7]) / anteil, mod, zeit);
                 return true;
             case BrowserArt.TasteRunter:
             case BrowserArt.TasteHoch:

@@ -73,11 +73,12 @@ public class BrowserBarriereTests
     [Fact]
     public void Rolle_unterscheidet_Umschalter_Meldung_Klappe_und_Dringlichkeit()
     {
-        Assert.Equal(["menuitemcheckbox", "menuitem", "alertdialog", "dialog", "combobox", "group", "alert", "status"], new BarriereKnoten[]
+        Assert.Equal(["menuitemcheckbox", "menuitem", "alertdialog", "dialog", "combobox", "group", "alert", "status", "toolbar", "menubar"], new BarriereKnoten[]
         {
             new() { Rolle = R.MenuItem, Muster = M.Umschaltbar }, new() { Rolle = R.MenuItem }, new() { Rolle = R.Dialog, Meldung = true },
             new() { Rolle = R.Dialog }, new() { Rolle = R.DropDown, Muster = M.Klappbar }, new() { Rolle = R.DropDown },
             new() { Rolle = R.InfoToolTip, Live = AutomationLiveSetting.Assertive }, new() { Rolle = R.InfoToolTip },
+            new() { Rolle = R.Toolbar }, new() { Rolle = R.MenuBar },
         }.Select(BrowserBarriere.Rolle));
     }
 

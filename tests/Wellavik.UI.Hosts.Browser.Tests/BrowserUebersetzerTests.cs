@@ -37,9 +37,9 @@ public class BrowserUebersetzerTests
     }
 
     [Theory]
-    [InlineData(0, 250, 250, 2.5, -2.5)]
-    [InlineData(1, 3, -6, 1, 2)]
-    [InlineData(2, 1, 1, 10, -10)]
+    [InlineData(0, 250, 250, -2.5, 2.5)]
+    [InlineData(1, 3, -6, -1, -2)]
+    [InlineData(2, 1, 1, -10, 10)]
     public void Rad_zaehlt_Pixel_Zeilen_und_Seiten_in_Rasten_senkrecht_umgekehrt(double einheit, double dx, double dy, double x, double y)
     {
         var e = E(6, 0, 0, einheit, 0, 0, dx, dy, 0, 0);
