@@ -55,7 +55,7 @@ test('5 Zeiger und Rad: Lage, Tasten, Art; Rasten mit Vorzeichen', async () => {
   await page.mouse.up({ button: 'right' });
   await warte(/^Eingabe: ZeigerHoch x=30 y=40 tasten=Keine aktion=Rechts zeiger=Maus/);
   await page.mouse.wheel(0, 200);
-  await warte(/^Eingabe: Rad x=30 y=40 dx=-?0 dy=2$/);
+  await warte(/^Eingabe: Rad x=30 y=40 dx=-0 dy=2$/);
   await page.mouse.wheel(0, -100);
   await warte(/^Eingabe: Rad .* dy=-1$/);
 });
